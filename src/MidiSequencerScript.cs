@@ -153,6 +153,7 @@ public class MidiSequencerScript : MonoBehaviour
     {
         sequencerState = SequencerState.playing;
         sequencer.Start();
+        OnPlayingStarted(new System.EventArgs());
     }
 
     /// <summary>
@@ -663,12 +664,12 @@ public class MidiSequencerScript : MonoBehaviour
                     {
                         if (scratch[2] > 0)
                         {
-                            OnCenterPedalOn(PedalEnum.right, scratch[2]);
+                            OnCenterPedalOn(PedalEnum.center, scratch[2]);
                             centerPedalDown[chmsg.MidiChannel] = true;
                         }
                         else
                         {
-                            OnCenterPedalOff(PedalEnum.right, scratch[2]);
+                            OnCenterPedalOff(PedalEnum.center, scratch[2]);
                             centerPedalDown[chmsg.MidiChannel] = false;
                         }
                     }
@@ -676,12 +677,12 @@ public class MidiSequencerScript : MonoBehaviour
                     {
                         if (scratch[2] > 0)
                         {
-                            OnLeftPedalOn(PedalEnum.right, scratch[2]);
+                            OnLeftPedalOn(PedalEnum.left, scratch[2]);
                             leftPedalDown[chmsg.MidiChannel] = true;
                         }
                         else
                         {
-                            OnLeftPedalOff(PedalEnum.right, scratch[2]);
+                            OnLeftPedalOff(PedalEnum.left, scratch[2]);
                             leftPedalDown[chmsg.MidiChannel] = false;
                         }
                     }
