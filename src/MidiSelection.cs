@@ -169,7 +169,7 @@ public class MidiSelection : MonoBehaviour
         }
         // When the saved name is no longer present, the selection stays at "None" and nothing
         // connects.
-        selMidiInInt = 0;
+        selMidiInInt = selMidiInIntTemp = 0;
 
         if (PlayerPrefs.HasKey("MidiInName"))
         {
@@ -218,7 +218,7 @@ public class MidiSelection : MonoBehaviour
             else
                 selMidiOut[i] = MidiOutPlugin.GetDeviceName(i - 1);
         }
-        selMidiOutInt = 0;
+        selMidiOutInt = selMidiOutIntTemp = 0;
 
         if (PlayerPrefs.HasKey("MidiOutName"))
         {
@@ -261,19 +261,25 @@ public class MidiSelection : MonoBehaviour
     }
 
     /// <summary>
-    /// Finalizers run on the garbage collector thread. Destroy then closes the plugins a further
-    /// time after OnDestroy and OnApplicationQuit.
+    /// Finalizers run on the garbage collector thread. Destroy then does nothing when OnDestroy or
+    /// OnApplicationQuit has already run.
     /// </summary>
     ~MidiSelection()
     {
         Destroy();
     }
 
+    bool destroyed;
+
     /// <summary>
-    /// Silences output and resets controllers before closing, so no notes hang on the device.
+    /// Silences output and resets controllers before closing, so no notes hang on the device. Only
+    /// the first call closes.
     /// </summary>
     void Destroy()
     {
+        if (destroyed)
+            return;
+        destroyed = true;
         MidiOut.AllSoundOff();
         MidiOut.ResetAllControllers();
         MidiInPlugin.DisconnectDevice();

@@ -81,8 +81,7 @@ public class MidiSequencerScript : MonoBehaviour
 
     readonly object locker = new object();
     /// <summary>
-    /// Filled from the sequencer thread and drained in Update(). Every access must hold locker,
-    /// except where the code shown touches it directly.
+    /// Filled from the sequencer thread and drained in Update(). Every access must hold locker.
     /// </summary>
     Queue<ChannelMessage> channelMessages = new Queue<ChannelMessage>(1000);
     Queue<int> stoppedMessages = new Queue<int>(10);
@@ -180,7 +179,10 @@ public class MidiSequencerScript : MonoBehaviour
             sequencerState = SequencerState.finished;
         // Drops messages already queued but not yet processed, so they do not sound after the
         // stop.
-        channelMessages.Clear();
+        lock (locker)
+        {
+            channelMessages.Clear();
+        }
     }
 
     public void Continue()
@@ -216,9 +218,12 @@ public class MidiSequencerScript : MonoBehaviour
     /// </summary>
     public void ResendMidiInitSequence()
     {
-        for (int i = 0; i < midiInitSequence.Count; i++)
+        lock (locker)
         {
-            channelMessages.Enqueue(midiInitSequence[i]);
+            for (int i = 0; i < midiInitSequence.Count; i++)
+            {
+                channelMessages.Enqueue(midiInitSequence[i]);
+            }
         }
     }
 

@@ -47,6 +47,17 @@ public class MidiSettings : MonoBehaviour
     }
 
     /// <summary>
+    /// Silences output and disconnects the ports that Awake connected.
+    /// </summary>
+    void OnDestroy()
+    {
+        MidiOut.AllSoundOff();
+        MidiOut.ResetAllControllers();
+        MidiInPlugin.DisconnectDevice();
+        MidiOutPlugin.DisconnectDevice();
+    }
+
+    /// <summary>
     /// Runs on the garbage collector thread, with no fixed timing.
     /// </summary>
     ~MidiSettings()

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using NAudio.Midi;
 using UnityEngine;
@@ -298,10 +299,17 @@ public class ScriptTests : IDisposable
         Assert.True(MidiOutPlugin.devices["Synth B"].connected);
         Assert.False(MidiOutPlugin.devices["Synth A"].connected);
 
+        // The saved devices are unplugged: both lists fall back to None and nothing connects.
+        Environment.SetEnvironmentVariable("MIDI_IN_DEVICES", "Unity Loopback");
+        Environment.SetEnvironmentVariable("MIDI_OUT_DEVICES", "Synth A");
+        MidiOutPlugin.DisconnectDevice();
+        GUI.click = "Refresh";
+        scene.SendMessage("OnGUI");
         GUI.lines.Clear();
         GUI.click = "Close";
         scene.SendMessage("OnGUI");
-        Assert.Contains("(x) Synth B", GUI.lines);
+        Assert.Equal(new[] { "(x) None", "( ) Unity Loopback", "(x) None", "( ) Synth A" }, GUI.lines.Where(line => line.StartsWith("(")));
+        Assert.False(MidiOutPlugin.devices["Synth A"].connected);
         Assert.False(MidiSelection.showMidiDevices);
     }
 
@@ -337,5 +345,26 @@ public class ScriptTests : IDisposable
         Assert.Equal(new[] { "B0 78 00", "BF 78 00", "B0 79 00", "BF 79 00", "disconnected" },
             new[] { received[1], received[16], received[17], received[32], received[33] });
         Assert.False(MidiOutPlugin.devices["Synth A"].connected);
+
+        // The scene is loaded again after the first one closed. The first one's finalizer must
+        // not close what the second one connected.
+        CloseScene();
+        GameObject later = new GameObject();
+        Add<MidiSelection>(later);
+        later.SendMessage("Awake");
+        later.SendMessage("Start");
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+        Assert.True(MidiOutPlugin.devices["Synth A"].connected);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    static void CloseScene()
+    {
+        GameObject scene = new GameObject();
+        scene.AddComponent<MidiSelection>();
+        scene.SendMessage("Awake");
+        scene.SendMessage("Start");
+        scene.SendMessage("OnDestroy");
     }
 }
