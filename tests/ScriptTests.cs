@@ -298,6 +298,10 @@ public class ScriptTests : IDisposable
         scene.SendMessage("OnGUI");
         Assert.True(MidiOutPlugin.devices["Synth B"].connected);
         Assert.False(MidiOutPlugin.devices["Synth A"].connected);
+        GUI.lines.Clear();
+        GUI.click = null;
+        scene.SendMessage("OnGUI");
+        Assert.Contains("(x) Synth B", GUI.lines);
 
         // The saved devices are unplugged: both lists fall back to None and nothing connects.
         Environment.SetEnvironmentVariable("MIDI_IN_DEVICES", "Unity Loopback");
