@@ -238,32 +238,32 @@ public class MidiSequencerScript : MonoBehaviour
     /// </summary>
     public void SendNoteOn(int aMidiIdx, int aVolume)
     {
-        ChannelMessageBuilder a = new ChannelMessageBuilder();
-        a.Command = ChannelCommand.NoteOn;
-        a.Data1 = aMidiIdx;
-        a.Data2 = aVolume;
-        a.Build();
+        ChannelMessageBuilder builder = new ChannelMessageBuilder();
+        builder.Command = ChannelCommand.NoteOn;
+        builder.Data1 = aMidiIdx;
+        builder.Data2 = aVolume;
+        builder.Build();
 
-        ChannelMessage b = a.Result;
-        b.TrackID = 0;
+        ChannelMessage message = builder.Result;
+        message.TrackID = 0;
 
         // Passes a null sender, like a sequencer callback would. This keeps processing on the main
         // thread in Update().
-        HandleChannelMessagePlayed(null, new ChannelMessageEventArgs(b));
+        HandleChannelMessagePlayed(null, new ChannelMessageEventArgs(message));
     }
 
     public void SendNoteOff(int aMidiIdx)
     {
-        ChannelMessageBuilder a = new ChannelMessageBuilder();
-        a.Command = ChannelCommand.NoteOff;
-        a.Data1 = aMidiIdx;
-        a.Data2 = 0;
-        a.Build();
+        ChannelMessageBuilder builder = new ChannelMessageBuilder();
+        builder.Command = ChannelCommand.NoteOff;
+        builder.Data1 = aMidiIdx;
+        builder.Data2 = 0;
+        builder.Build();
 
-        ChannelMessage b = a.Result;
-        b.TrackID = 0;
+        ChannelMessage message = builder.Result;
+        message.TrackID = 0;
 
-        HandleChannelMessagePlayed(null, new ChannelMessageEventArgs(b));
+        HandleChannelMessagePlayed(null, new ChannelMessageEventArgs(message));
     }
 
     public static event MidiNoteEventHandler NoteOnEvent;
