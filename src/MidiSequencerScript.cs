@@ -784,13 +784,12 @@ public class MidiSequencerScript : MonoBehaviour
     {
         // Pausing sets the paused state before Stop, so Stop keeps it. Resuming continues only
         // from that paused state, so a repeated resume does nothing.
-        bool playing = true;
         if (!pause)
         {
             if (sequencerState == SequencerState.paused)
                 Continue();
         }
-        else if (pause == playing)
+        else
         {
             sequencerState = SequencerState.paused;
             Stop();
