@@ -3,14 +3,12 @@ using UnityEngine;
 using UnityMidi.Unity;
 
 /// <summary>
+/// Draws the on-screen lists for picking MIDI input and output devices. It also connects the
+/// saved or default device.
 /// The initialize fields should be checked on the same object as the MidiSelection script.
 /// </summary>
 public class MidiSelection : MonoBehaviour
 {
-    /// <summary>
-    /// Draws the on-screen lists for picking MIDI input and output devices. It also connects the
-    /// saved or default device.
-    /// </summary>
     public GUISkin guiSkin;
     public int guiDepth;
 
