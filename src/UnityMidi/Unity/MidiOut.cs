@@ -1,3 +1,5 @@
+using UnityMidi.Messages;
+
 namespace UnityMidi.Unity
 {
     /// <summary>
@@ -15,7 +17,7 @@ namespace UnityMidi.Unity
         /// </summary>
         public static void AllSoundOff()
         {
-            SendToAllChannels(0xB0, 120, 0);
+            SendToAllChannels((int)ChannelCommand.Controller, 120, 0);
         }
 
         /// <summary>
@@ -23,7 +25,7 @@ namespace UnityMidi.Unity
         /// </summary>
         public static void ResetAllControllers()
         {
-            SendToAllChannels(0xB0, 121, 0);
+            SendToAllChannels((int)ChannelCommand.Controller, 121, 0);
         }
 
         /// <summary>
@@ -31,7 +33,7 @@ namespace UnityMidi.Unity
         /// </summary>
         public static void SetInstrument(ProgramEnum aInstrument)
         {
-            SendToAllChannels(0xC0, (int)aInstrument, 0);
+            SendToAllChannels((int)ChannelCommand.ProgramChange, (int)aInstrument, 0);
         }
 
         static void SendToAllChannels(int aCommand, int aData1, int aData2)
