@@ -16,7 +16,7 @@ using static MidiSequencerScript;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
-/// One short test a job of ../shared/PLAN.md, through the scripts as a host joins them.
+/// Tests through the scripts as a host joins them.
 /// </summary>
 public class ScriptTests : IDisposable
 {
